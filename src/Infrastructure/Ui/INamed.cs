@@ -1,0 +1,10 @@
+namespace JalreTor.Infrastructure.Ui
+{
+  /// <summary>
+  /// An object with a changeable name.
+  /// </summary>
+  public interface INamed
+  {
+    string Name { get; set; }
+  }
+}
