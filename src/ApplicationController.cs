@@ -23,7 +23,7 @@ namespace JalreTor
 
             // The shell view model is resolved through the window manager, so it must be
             // registered in the container.
-            _windowManager.Show<ShellViewModel>();
+            _windowManager.Show<ShellViewModel>(null);
         }
 
         public void Exit()

@@ -7,7 +7,7 @@ using JalreTor.Infrastructure.Ioc;
 
 namespace JalreTor
 {
-    public class JalreTorModule : Module
+    public class JalreTorModule : Autofac.Module
     {
         protected override void Load(ContainerBuilder builder)
         {

@@ -73,7 +73,7 @@ namespace JalreTor.DatabaseRepair
 
                     // The template must exist for every version the factory accepts, or File.Copy
                     // throws before anything has been changed.
-                    string templateDbPath = Path.Combine( Path.GetDirectoryName( Assembly.GetEntryAssembly().Location ), String.Format( "DatabaseTemplates\\CyveTor{0}.sdf", databaseVersion ) );
+                    string templateDbPath = Path.Combine( Path.GetDirectoryName( Assembly.GetEntryAssembly().Location ), "DatabaseTemplates", String.Format( "CyveTor{0}.sdf", databaseVersion ) );
                     _log.Add( "Copying database template from '{0}' to '{1}'", templateDbPath, tempDatabasePath );
                     File.Copy( templateDbPath, tempDatabasePath );
 

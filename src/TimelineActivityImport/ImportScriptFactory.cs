@@ -42,6 +42,7 @@ namespace JalreTor.TimelineActivityImport
         /// </summary>
         private static IEnumerable<IImportScriptAction> GetScript18(ILog log)
         {
+            yield return new IncrementTimestamp();
             yield return new ImportTimelineActivities("CyveTor/Tags", log);
             yield return new ImportTimelineActivities("CyveTor/ComputerUsage", log);
             yield return new ImportTimelineActivities("CyveTor/Applications", log);

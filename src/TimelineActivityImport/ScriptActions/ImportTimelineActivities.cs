@@ -326,7 +326,7 @@ namespace JalreTor.TimelineActivityImport.ScriptActions
 						if (group.Icon32 != null)
 							record[5] = group.Icon32;
 						if (group.FolderId.HasValue)
-							record[6] = group.FolderId.Value;
+							record[6] = state.FolderIdMap[group.FolderId.Value];
 						if (group.TextData != null)
 							record[7] = group.TextData;
 						record[8] = group.Key;
@@ -380,7 +380,7 @@ namespace JalreTor.TimelineActivityImport.ScriptActions
 				return;
 
 			using (var command = new SqlCeCommand(
-				"select FolderId, TimelineId, Displayname, Color, [Key], UpdateTimestamp from Folder",
+				"select FolderId, TimelineId, Displayname, Color, [Key], UpdatedTimestamp from Folder",
 				(SqlCeConnection)dstTransaction.Connection,
 				dstTransaction))
 			using (var resultSet = command.ExecuteResultSet(
@@ -495,7 +495,7 @@ namespace JalreTor.TimelineActivityImport.ScriptActions
 			// The timeline id is an int, so concatenating it into the SQL cannot change the
 			// statement's shape.
 			var existingDates = dstTransaction.EnumerateValues(
-				"select Date from ActivityUpdatedDate where TimelineId = " + state.TargetTimelineId).Select(r => r[0].AsInt32()).ToHashSet();
+				"select Date from ActivityUpdatedDate where TimelineId = " + state.TargetTimelineId).ToHashSet(r => r[0].AsInt32());
 			cancellationToken.ThrowIfCancellationRequested();
 
 			// Days that already have a row only get a new timestamp; the rest are inserted below,
