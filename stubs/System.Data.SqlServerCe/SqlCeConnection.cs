@@ -45,10 +45,14 @@ namespace System.Data.SqlServerCe
             Inner = OpenFile(new SqlCeConnectionStringBuilder(ConnectionString), true);
         }
 
+        /// <summary>
+        /// Releases the file at once: there is no connection pool.
+        /// </summary>
         public override void Close()
         {
             if (Inner != null)
-                Inner.Close();
+                Inner.Dispose();
+            Inner = null;
         }
 
         public new SqlCeTransaction BeginTransaction()
@@ -73,8 +77,8 @@ namespace System.Data.SqlServerCe
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing && Inner != null)
-                Inner.Dispose();
+            if (disposing)
+                Close();
             base.Dispose(disposing);
         }
 

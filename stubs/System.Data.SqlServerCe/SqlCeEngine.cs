@@ -144,7 +144,12 @@ namespace System.Data.SqlServerCe
         {
             try
             {
-                Read(source, string.Format("select rowid from [{0}] where rowid > {1} order by rowid limit 1", table, rowId)).ToList();
+                using (SqliteCommand command = source.CreateCommand())
+                {
+                    command.CommandText = string.Format("select rowid from [{0}] where rowid > @rowId order by rowid limit 1", table);
+                    command.Parameters.AddWithValue("@rowId", rowId);
+                    command.ExecuteScalar();
+                }
                 return true;
             }
             catch (SqliteException ex) when (ex.SqliteErrorCode == SqliteCorrupt)

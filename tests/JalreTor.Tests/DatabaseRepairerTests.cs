@@ -134,6 +134,8 @@ namespace JalreTor.Tests
             string[] activities = database.Rows("select ActivityId, TextData from Activity order by 1");
             Assert.InRange(activities.Length, 300, 399);
             Assert.All(activities, a => Assert.EndsWith("|" + textData, a));
+            // The rows on the page after the damaged one are kept too.
+            Assert.Equal("400|" + textData, activities.Last());
             Assert.Equal(new[] { "19" }, database.Rows("select DatabaseVersionId from DatabaseVersion"));
         }
 

@@ -18,7 +18,6 @@ namespace JalreTor.Tests
             string directory = Directory.CreateTempSubdirectory("JalreTor.Tests").FullName;
             string program = Path.Combine(directory, "CyveTor");
             File.Copy("/bin/sleep", program);
-            File.SetUnixFileMode(program, UnixFileMode.UserRead | UnixFileMode.UserExecute);
             using (Process process = Process.Start(program, "30"))
             {
                 try
