@@ -79,13 +79,21 @@ namespace JalreTor.Infrastructure.DataAccess
         public static TResult ExecuteScalar<TResult>(this IDbConnection connection, string sql,
             params KeyValuePair<string, object>[] parameters)
         {
-            return connection.ExecuteWithOpenConnection(() => connection.CreateCommand(sql, parameters).ExecuteScalar<TResult>());
+            return connection.ExecuteWithOpenConnection(() =>
+            {
+                using (IDbCommand command = connection.CreateCommand(sql, parameters))
+                    return command.ExecuteScalar<TResult>();
+            });
         }
 
         public static int ExecuteNonQuery(this IDbConnection connection, string sql,
             params KeyValuePair<string, object>[] parameters)
         {
-            return connection.ExecuteWithOpenConnection(() => connection.CreateCommand(sql, parameters).ExecuteNonQuery());
+            return connection.ExecuteWithOpenConnection(() =>
+            {
+                using (IDbCommand command = connection.CreateCommand(sql, parameters))
+                    return command.ExecuteNonQuery();
+            });
         }
 
         public static int ExecuteNonQuery(this IDbConnection connection, IEnumerable<string> queries, int maxBatchSize)

@@ -9,12 +9,14 @@ namespace JalreTor.Infrastructure.DataAccess
     {
         public static TResult ExecuteScalar<TResult>(this IDbTransaction transaction, string sql, params KeyValuePair<string, object>[] parameters)
         {
-            return transaction.CreateCommand(sql, parameters).ExecuteScalar<TResult>();
+            using (IDbCommand command = transaction.CreateCommand(sql, parameters))
+                return command.ExecuteScalar<TResult>();
         }
 
         public static int ExecuteNonQuery(this IDbTransaction transaction, string sql, params KeyValuePair<string, object>[] parameters)
         {
-            return transaction.CreateCommand(sql, parameters).ExecuteNonQuery();
+            using (IDbCommand command = transaction.CreateCommand(sql, parameters))
+                return command.ExecuteNonQuery();
         }
 
         public static IEnumerable<IDataRecord> Enumerate(this IDbTransaction transaction, string sql, params KeyValuePair<string, object>[] parameters)

@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using System.Windows.Interop;
 using System.Windows.Threading;
 
 namespace JalreTor.Infrastructure.Ui
@@ -69,10 +68,10 @@ namespace JalreTor.Infrastructure.Ui
             Window window = _view.FindAncestor<Window>();
             if (window != null)
             {
-                // DialogResult may only be set on a window shown with ShowDialog; setting it
-                // otherwise throws. The modal check guards that.
-                if (ComponentDispatcher.IsThreadModal)
-                    window.DialogResult = dialogResult;
+                // DialogResult may only be set on a window shown with ShowDialog; on any other
+                // window, even while another window is modal, the setter throws and only Close runs.
+                try { window.DialogResult = dialogResult; }
+                catch (InvalidOperationException) { }
 
                 window.Close();
             }
