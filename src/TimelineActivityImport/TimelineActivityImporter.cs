@@ -113,7 +113,8 @@ namespace JalreTor.TimelineActivityImport
             };
 
             var connection = new SqlCeConnection(sourceConnectionStringBuilder.ConnectionString);
-            connection.Open();
+            try { connection.Open(); }
+            catch { connection.Dispose(); throw; }
 
             return connection;
         }
