@@ -242,10 +242,10 @@ namespace JalreTor.DatabaseRepair
         {
             InvokeView(() =>
             {
-                // Browse and Repair stay disabled while a repair runs, and Cancel is enabled only
-                // during a repair.
+                // Browse and Repair stay disabled while a repair runs, Repair also while the path
+                // names no file, and Cancel is enabled only during a repair.
                 BrowseCommand.CanExecute = !IsRepairing;
-                RepairCommand.CanExecute = !IsRepairing;
+                RepairCommand.CanExecute = !IsRepairing && File.Exists(DatabasePath);
                 CancelCommand.CanExecute = IsRepairing;
             });
         }

@@ -120,15 +120,15 @@ namespace JalreTor.DatabaseRepair
             finally
             {
                 // After a successful swap the temp file no longer exists, so this runs only on
-                // failure, which also means the file-repaired copy is kept after success.
+                // failure; the file-repaired copy is deleted either way.
                 if ( File.Exists( tempDatabasePath ) )
                 {
                     _log.Add( "Deleting temporary database" );
                     File.Delete( tempDatabasePath );
-
-                    if ( damagedFileTempPath != null )
-                        File.Delete( damagedFileTempPath );
                 }
+
+                if ( damagedFileTempPath != null )
+                    File.Delete( damagedFileTempPath );
             }
         }
 
@@ -138,11 +138,10 @@ namespace JalreTor.DatabaseRepair
         /// </summary>
         public void EncryptWithPassword( string tempDatabasePath, string tempDir, string password )
         {
-            var sqlCeEngine = new SqlCeEngine( CreateConnectionString( tempDatabasePath ) );
-
             string tempDatabasePassword = PathGenerator.GetNextFreeFilePath( Path.Combine( tempDir, Path.GetFileName( _databasePath ) + ".password" ) );
 
-            sqlCeEngine.Compact( CreateConnectionString( tempDatabasePassword, password ) );
+            using ( var sqlCeEngine = new SqlCeEngine( CreateConnectionString( tempDatabasePath ) ) )
+                sqlCeEngine.Compact( CreateConnectionString( tempDatabasePassword, password ) );
 
             File.Delete( tempDatabasePath );
 
@@ -172,10 +171,10 @@ namespace JalreTor.DatabaseRepair
 
                 string outputPath = PathGenerator.GetNextFreeFilePath( Path.Combine( tempDirectory, Path.GetFileName( _databasePath ) + ".filerepaired" ) );
 
-                var sqlCeEngine = new SqlCeEngine( CreateConnectionString( databasePath, _password ) );
                 // RecoverCorruptedRows keeps as many rows as can be read, so damaged data may be
                 // dropped silently.
-                sqlCeEngine.Repair( CreateConnectionString( outputPath, _password ), RepairOption.RecoverCorruptedRows );
+                using ( var sqlCeEngine = new SqlCeEngine( CreateConnectionString( databasePath, _password ) ) )
+                    sqlCeEngine.Repair( CreateConnectionString( outputPath, _password ), RepairOption.RecoverCorruptedRows );
 
                 _log.Add( "Repaired file without errors" );
 
@@ -193,7 +192,8 @@ namespace JalreTor.DatabaseRepair
         {
             var connection = new SqlCeConnection( CreateConnectionString( databasePath, password ) );
             _log.Add( "Opening database '{0}'", databasePath );
-            connection.Open();
+            try { connection.Open(); }
+            catch { connection.Dispose(); throw; }
 
             return connection;
         }

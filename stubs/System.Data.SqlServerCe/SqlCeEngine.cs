@@ -11,7 +11,7 @@ namespace System.Data.SqlServerCe
         RecoverCorruptedRows = 1
     }
 
-    public class SqlCeEngine
+    public class SqlCeEngine : IDisposable
     {
         private const int SqliteCorrupt = 11;
 
@@ -38,6 +38,13 @@ namespace System.Data.SqlServerCe
         public void Repair(string destinationConnectionString, RepairOption options)
         {
             Copy(destinationConnectionString, true);
+        }
+
+        /// <summary>
+        /// Holds nothing between calls: each call opens and closes its own connections.
+        /// </summary>
+        public void Dispose()
+        {
         }
 
         private void Copy(string destinationConnectionString, bool recoverCorruptedRows)
