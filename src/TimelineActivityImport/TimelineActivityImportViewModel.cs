@@ -128,8 +128,7 @@ namespace JalreTor.TimelineActivityImport
         {
             // The import refuses to start while CyveTor processes are running, since they may
             // hold the database files.
-            var processes = WindowsHelper.GetRunningCyveTorProcesses().ToList();
-            if (processes.Any())
+            if (WindowsHelper.GetRunningCyveTorProcesses().Any())
             {
                 _dialogManager.ShowError("Error starting TimelineActivityImport Tool", "CyveTor or CyveTorClient are still running. " + Environment.NewLine + Environment.NewLine + "Right click on CyveTor icon and choose exit" + Environment.NewLine + "or end the process in Task manager then try again.", this);
                 return;

@@ -24,7 +24,7 @@ namespace JalreTor.DatabaseRepair.ScriptActions
       string[] columns = null;
       SqlCeResultSet resultSet = null;
 
-      using (var command = new SqlCeCommand(null, (SqlCeConnection)dstTransaction.Connection, dstTransaction))
+      using (var command = new SqlCeCommand(null, dstTransaction.Connection, dstTransaction))
       {
         try
         {

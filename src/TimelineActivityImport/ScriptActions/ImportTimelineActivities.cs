@@ -75,7 +75,7 @@ namespace JalreTor.TimelineActivityImport.ScriptActions
 
 			using (var command = new SqlCeCommand(
 				"select ActivityId, TimelineId, Displayname, GroupId, GroupListId, StartLocalDate, StartLocalTime, StartUtcTime, EndLocalDate, EndLocalTime, EndUtcTime, TextData, UpdatedTimestamp from Activity",
-				(SqlCeConnection)dstTransaction.Connection,
+				dstTransaction.Connection,
 				dstTransaction))
 			using (var resultSet = command.ExecuteResultSet(
 				ResultSetOptions.Updatable))
@@ -183,7 +183,7 @@ namespace JalreTor.TimelineActivityImport.ScriptActions
 
 			using (var command = new SqlCeCommand(
 				"select GroupListId, TimelineId, [Key], DeleteWhenNotUsed, UpdatedTimestamp, Color from GroupList",
-				(SqlCeConnection)dstTransaction.Connection,
+				dstTransaction.Connection,
 				dstTransaction))
 			using (var resultSet = command.ExecuteResultSet(
 				ResultSetOptions.Updatable))
@@ -223,7 +223,7 @@ namespace JalreTor.TimelineActivityImport.ScriptActions
 
 			using (var command = new SqlCeCommand(
 				"select GroupListItemId, GroupListId, GroupId, DisplayOrder from GroupListItem",
-				(SqlCeConnection)dstTransaction.Connection,
+				dstTransaction.Connection,
 				dstTransaction))
 			using (var resultSet = command.ExecuteResultSet(
 				ResultSetOptions.Updatable))
@@ -233,10 +233,6 @@ namespace JalreTor.TimelineActivityImport.ScriptActions
 					var displayOrder = 0;
 					foreach (var groupId in groupList.GroupIds)
 					{
-						// Display order is renumbered from 1 per list in the order read from the
-						// source, so gaps or duplicates in the source DisplayOrder values collapse
-						// to 1, 2, 3 and so on.
-						var currentDisplayOrder = ++displayOrder;
 						cancellationToken.ThrowIfCancellationRequested();
 						try
 						{
@@ -248,7 +244,10 @@ namespace JalreTor.TimelineActivityImport.ScriptActions
 							// made.
 							record[1] = state.GroupListIdMap[groupList.GroupListId];
 							record[2] = state.GroupIdMap[groupId];
-							record[3] = currentDisplayOrder;
+							// Display order is renumbered from 1 per list in the order read from the
+							// source, so gaps or duplicates in the source DisplayOrder values collapse
+							// to 1, 2, 3 and so on.
+							record[3] = ++displayOrder;
 
 							resultSet.Insert(record);
 						}
@@ -306,7 +305,7 @@ namespace JalreTor.TimelineActivityImport.ScriptActions
 			using (var command = new SqlCeCommand(
 
 				"select GroupId, TimelineId, Displayname, Color, Icon16, Icon32, FolderId, textData, [Key], DeleteWhenNotUsed, UpdatedTimestamp, SkipColor from [Group]",
-				(SqlCeConnection)dstTransaction.Connection,
+				dstTransaction.Connection,
 				dstTransaction))
 			using (var resultSet = command.ExecuteResultSet(
 				ResultSetOptions.Updatable))
@@ -381,7 +380,7 @@ namespace JalreTor.TimelineActivityImport.ScriptActions
 
 			using (var command = new SqlCeCommand(
 				"select FolderId, TimelineId, Displayname, Color, [Key], UpdatedTimestamp from Folder",
-				(SqlCeConnection)dstTransaction.Connection,
+				dstTransaction.Connection,
 				dstTransaction))
 			using (var resultSet = command.ExecuteResultSet(
 				ResultSetOptions.Updatable))
@@ -519,7 +518,7 @@ namespace JalreTor.TimelineActivityImport.ScriptActions
 			_log.Add("Inserting updated dates ({0})...", newDates.Length);
 			using (var command = new SqlCeCommand(
 				"select TimelineId, Date, UpdatedTimestamp from ActivityUpdatedDate",
-				(SqlCeConnection)dstTransaction.Connection,
+				dstTransaction.Connection,
 				dstTransaction))
 			using (var resultSet = command.ExecuteResultSet(
 				ResultSetOptions.Updatable))

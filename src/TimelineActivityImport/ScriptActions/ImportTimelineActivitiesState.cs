@@ -84,7 +84,7 @@ namespace JalreTor.TimelineActivityImport.ScriptActions
             ActivityCount = srcConnection.ExecuteScalar<int>(@"select count(*) from Activity where TimelineId = @TimelineId",
                 new KeyValuePair<string, object>("TimelineId", SourceTimelineId)
             );
-            _log.Add(String.Format("{0} activities found", ActivityCount));
+            _log.Add("{0} activities found", ActivityCount);
 
             // Sequence rows are read through the destination transaction so that the counters and
             // the later writes share one transaction.
