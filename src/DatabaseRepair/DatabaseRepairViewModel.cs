@@ -94,7 +94,7 @@ namespace JalreTor.DatabaseRepair
             RepairCommand = new DelegateCommand(() => Repair());
             CancelCommand = new DelegateCommand(Cancel);
 
-            RefreshCommansCanExecute();
+            RefreshCommandsCanExecute();
         }
 
         #endregion
@@ -184,7 +184,7 @@ namespace JalreTor.DatabaseRepair
                             _log.Add("Canceled");
                         }
 
-                        // Runs on the thread pool; RefreshCommansCanExecute marshals the command
+                        // Runs on the thread pool; RefreshCommandsCanExecute marshals the command
                         // updates back to the view.
                         IsRepairing = false;
                     })
@@ -231,14 +231,14 @@ namespace JalreTor.DatabaseRepair
 
         private void OnIsRepairingChanged()
         {
-            RefreshCommansCanExecute();
+            RefreshCommandsCanExecute();
         }
 
         #endregion
 
         #region Methods
 
-        private void RefreshCommansCanExecute()
+        private void RefreshCommandsCanExecute()
         {
             InvokeView(() =>
             {

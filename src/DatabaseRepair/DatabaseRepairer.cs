@@ -138,14 +138,14 @@ namespace JalreTor.DatabaseRepair
         /// </summary>
         public void EncryptWithPassword( string tempDatabasePath, string tempDir, string password )
         {
-            string tempDatabasePassword = PathGenerator.GetNextFreeFilePath( Path.Combine( tempDir, Path.GetFileName( _databasePath ) + ".password" ) );
+            string encryptedDatabasePath = PathGenerator.GetNextFreeFilePath( Path.Combine( tempDir, Path.GetFileName( _databasePath ) + ".password" ) );
 
             using ( var sqlCeEngine = new SqlCeEngine( CreateConnectionString( tempDatabasePath ) ) )
-                sqlCeEngine.Compact( CreateConnectionString( tempDatabasePassword, password ) );
+                sqlCeEngine.Compact( CreateConnectionString( encryptedDatabasePath, password ) );
 
             File.Delete( tempDatabasePath );
 
-            File.Move( tempDatabasePassword, tempDatabasePath );
+            File.Move( encryptedDatabasePath, tempDatabasePath );
         }
 
         private string RepairFileIfCorrupted( string databasePath, string tempDirectory )

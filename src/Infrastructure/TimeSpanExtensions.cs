@@ -53,8 +53,8 @@ namespace JalreTor.Infrastructure
         {
             // Seconds plus the milliseconds fraction; Math.Abs keeps negative spans from showing a
             // minus sign in the seconds part.
-            var ticks = Math.Abs(timeSpan.Seconds + (timeSpan.TotalMilliseconds % 1000) / 1000);
-            return ticks.ToString(digits, decimals, truncate, formatProvider);
+            var seconds = Math.Abs(timeSpan.Seconds + (timeSpan.TotalMilliseconds % 1000) / 1000);
+            return seconds.ToString(digits, decimals, truncate, formatProvider);
         }
     }
 }

@@ -106,13 +106,13 @@ namespace JalreTor.TimelineActivityImport
 
         private SqlCeConnection OpenConnection(string databasePath)
         {
-            var sourceConnectionStringBuilder = new SqlCeConnectionStringBuilder
+            var connectionStringBuilder = new SqlCeConnectionStringBuilder
             {
                 DataSource = databasePath,
                 MaxDatabaseSize = 4000
             };
 
-            var connection = new SqlCeConnection(sourceConnectionStringBuilder.ConnectionString);
+            var connection = new SqlCeConnection(connectionStringBuilder.ConnectionString);
             try { connection.Open(); }
             catch { connection.Dispose(); throw; }
 

@@ -58,8 +58,8 @@ namespace JalreTor.DatabaseRepair.ScriptActions
 
     private static void UpdateActivityUpdatedDateTableWithDictionaryValues(SqlCeTransaction transaction, Dictionary<KeyValuePair<int, int>, int> dictionaryValues, CancellationToken cancellationToken)
     {
-      using (var srcCommand = new SqlCeCommand("select TimelineId, Date, UpdatedTimestamp from ActivityUpdatedDate", transaction.Connection, transaction))
-      using (var resultSet = srcCommand.ExecuteResultSet(ResultSetOptions.Updatable))
+      using (var command = new SqlCeCommand("select TimelineId, Date, UpdatedTimestamp from ActivityUpdatedDate", transaction.Connection, transaction))
+      using (var resultSet = command.ExecuteResultSet(ResultSetOptions.Updatable))
       {
         cancellationToken.ThrowIfCancellationRequested();
 

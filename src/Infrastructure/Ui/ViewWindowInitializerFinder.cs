@@ -37,11 +37,11 @@ namespace JalreTor.Infrastructure.Ui
 
         private static Type GetWindowInitializerType(Type viewModelType)
         {
-            string windowInitialzerTypeName = viewModelType.ToString().RemoveFromEnd(ViewModelSuffix) + WindowInitializerSuffix;
+            string windowInitializerTypeName = viewModelType.ToString().RemoveFromEnd(ViewModelSuffix) + WindowInitializerSuffix;
             // Only public, concrete classes implementing IWindowInitializer count; with none, null
             // is returned and cached.
             return (from t in viewModelType.Assembly.GetExportedTypes()
-                    where t.IsClass && !t.IsAbstract && (t.ToString() == windowInitialzerTypeName) && t.ImplementsInterface<IWindowInitializer>()
+                    where t.IsClass && !t.IsAbstract && (t.ToString() == windowInitializerTypeName) && t.ImplementsInterface<IWindowInitializer>()
                     select t).FirstOrDefault();
         }
     }

@@ -164,20 +164,20 @@ namespace JalreTor.TimelineActivityImport.ScriptActions
 			if (toInsert.Count == 0)
 				return;
 
-			foreach (var groupList in toInsert.Values.Batch(1000))
+			foreach (var groupListBatch in toInsert.Values.Batch(1000))
 			{
-				var groupIds = srcConnection
+				var itemsByGroupList = srcConnection
 					.EnumerateValues(string.Format(@"select GroupListId, GroupId, DisplayOrder from GroupListItem where GroupListId in ({0})",
-						String.Join(",", groupList.Select(gl => gl.GroupListId))))
+						String.Join(",", groupListBatch.Select(gl => gl.GroupListId))))
 					.GroupBy(r => r[0].AsInt32())
 					.ToArray();
 
-				foreach(var groupIdGroup in groupIds)
+				foreach(var groupListItems in itemsByGroupList)
 				{
 					// Items are sorted by their source DisplayOrder before the order is renumbered
 					// on insert. A list with no items keeps GroupIds null and gets no
 					// GroupListItem rows.
-					toInsert[groupIdGroup.Key].GroupIds = groupIdGroup.OrderBy(g => g[2].AsInt32()).Select(g => g[1].AsInt32()).ToArray();
+					toInsert[groupListItems.Key].GroupIds = groupListItems.OrderBy(g => g[2].AsInt32()).Select(g => g[1].AsInt32()).ToArray();
 				}
 			}
 

@@ -59,7 +59,7 @@ namespace JalreTor.TimelineActivityImport.ScriptActions
         public HashSet<int> UpdatedDates { get; private set; }
 
         public ImportTimelineActivitiesState(SqlCeConnection srcConnection, SqlCeTransaction dstTransaction, string timelineTypeName,
-            CancellationToken cancellationToken, ILog _log)
+            CancellationToken cancellationToken, ILog log)
         {
             GroupListIdMap = new Dictionary<int, int>();
             GroupIdMap = new Dictionary<int, int>();
@@ -69,7 +69,7 @@ namespace JalreTor.TimelineActivityImport.ScriptActions
             // Cancellation is checked between database round trips so a cancel stops before the
             // next query.
             cancellationToken.ThrowIfCancellationRequested();
-            _log.Add("Importing activities for timeline " + timelineTypeName);
+            log.Add("Importing activities for timeline " + timelineTypeName);
 
             // Source and target must each hold exactly one local timeline of this type, or
             // GetTimelineId throws.
@@ -79,12 +79,12 @@ namespace JalreTor.TimelineActivityImport.ScriptActions
             TargetTimelineId = GetTimelineId(dstTransaction, timelineTypeName);
 
             cancellationToken.ThrowIfCancellationRequested();
-            _log.Add("Source timeline ID: {0}; target timeline ID: {1}", SourceTimelineId, TargetTimelineId);
+            log.Add("Source timeline ID: {0}; target timeline ID: {1}", SourceTimelineId, TargetTimelineId);
 
             ActivityCount = srcConnection.ExecuteScalar<int>(@"select count(*) from Activity where TimelineId = @TimelineId",
                 new KeyValuePair<string, object>("TimelineId", SourceTimelineId)
             );
-            _log.Add("{0} activities found", ActivityCount);
+            log.Add("{0} activities found", ActivityCount);
 
             // Sequence rows are read through the destination transaction so that the counters and
             // the later writes share one transaction.
