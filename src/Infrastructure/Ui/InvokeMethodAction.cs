@@ -77,16 +77,16 @@ namespace JalreTor.Infrastructure.Ui
             if (!_methodCache.TryGetValue(key, out mi))
             {
                 // Overloaded names match more than one method and are then treated as not found.
-                MethodInfo[] m = target.GetType().GetMethods().Where(n => n.IsPublic
-                                                                          && !n.IsStatic
-                                                                          && n.Name == method
-                                                                          && n.ReturnParameter != null
-                                                                          && n.ReturnParameter.ParameterType == typeof(void)
-                                                                          && n.GetParameters().Length <= 1).ToArray();
+                MethodInfo[] methods = target.GetType().GetMethods().Where(m => m.IsPublic
+                                                                                && !m.IsStatic
+                                                                                && m.Name == method
+                                                                                && m.ReturnParameter != null
+                                                                                && m.ReturnParameter.ParameterType == typeof(void)
+                                                                                && m.GetParameters().Length <= 1).ToArray();
 
-                if (m.Length == 1)
+                if (methods.Length == 1)
                 {
-                    mi = m[0];
+                    mi = methods[0];
                     _methodCache.Add(key, mi);
                 }
                 else
